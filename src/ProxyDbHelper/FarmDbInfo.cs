@@ -78,11 +78,11 @@ namespace ProxyDbHelper
         public void GetGatewayCertificate(out string name, out string thumbprint, out DateTime effectiveDate, out DateTime expiryDate, out string encodingType, out string certificate)
         {
             object[] row = Read("SELECT name, thumbprint, effective_date, expiry_date, encoding_type, certificate FROM gateway_certificate").FirstOrDefault()
-                ?? new object[] { null, null, DateTime.MinValue, DateTime.MinValue, null, null };
+                ?? new object[6];
             name = (string)row[0];
             thumbprint = row[1] == null ? null : BitConverter.ToString((byte[])row[1]).Replace("-", "");
-            effectiveDate = (DateTime)row[2];
-            expiryDate = (DateTime)row[3];
+            effectiveDate = (DateTime?)row[2] ?? DateTime.MinValue;
+            expiryDate = (DateTime?)row[3] ?? DateTime.MinValue;
             encodingType = row[4]?.ToString();
             certificate = row[5] == null ? null : Convert.ToBase64String((byte[])row[5]);
         }
