@@ -5,7 +5,7 @@
 # Mono's registry, and builds everything.
 set -e
 cd "$(dirname "$0")"
-if ! command -v mono >/dev/null || ! command -v pg_ctlcluster >/dev/null; then
+if ! command -v mono >/dev/null || ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete postgresql
 fi
@@ -15,6 +15,6 @@ runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
 SELECT 'CREATE ROLE prxfarm LOGIN PASSWORD ''prxfarm''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'prxfarm')\gexec
 SELECT 'CREATE DATABASE prxfarm OWNER prxfarm' WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = 'prxfarm')\gexec
 SQL
-PGPASSWORD=prxfarm psql -q -h localhost -U prxfarm -d prxfarm -v ON_ERROR_STOP=1 -f src/ProxyDbHelper/schema.sql
+PGPASSWORD=prxfarm PGOPTIONS='-c client_min_messages=warning' psql -q -h localhost -U prxfarm -d prxfarm -v ON_ERROR_STOP=1 -f src/ProxyDbHelper/schema.sql
 csharp -e 'Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\ProxyGatewayService", "ObjectName", @"NT AUTHORITY\NetworkService");'
 dotnet build SelectCertificate.slnx
