@@ -72,6 +72,30 @@ namespace SelectCertificate.Tests
             AssertSelected(output);
         }
 
+        [Fact]
+        public void FallsBackToTheGatewayWebSiteAndStopsWithoutEither()
+        {
+            string config = File.ReadAllText(IisConfig);
+            File.WriteAllText(IisConfig, config.Replace("Server Web Site", "Gateway Web Site"));
+            int code;
+            Assert.Contains("web site='PROXY Pro Gateway Web Site', port=8443", Run(out code, Signed));
+            Assert.Equal(0, code);
+            File.WriteAllText(IisConfig, config.Replace("Server Web Site", "Other Web Site"));
+            Assert.Contains("Fatal Error: unable to read", Run(out code, Signed));
+            Assert.Equal(99, code);
+        }
+
+        [Fact]
+        public void FailedGrantsAreCountedAsWarnings()
+        {
+            System.Environment.SetEnvironmentVariable("WINHTTPCERTCFG_GRANTS", "/nonexistent/grants");
+            int code;
+            string output = Run(out code, Signed);
+            Assert.Contains("WARNING: error granting access rights to IIS", output);
+            Assert.Contains("WARNING: error granting access rights to GWS service account", output);
+            Assert.Equal(2, code);
+        }
+
         private void AssertSelected(string output)
         {
             WebSiteModel site = new IISConfigHelper().ReadWebSiteInfo("PROXY Pro Server Web Site", new CertificateHelper());
