@@ -53,6 +53,7 @@ namespace SelectCertificate.Tests
                 site.SiteBindings.Select(b => b.Protocol + " " + b.Port + " " + b.CertificateThumbPrint));
             Assert.Equal(Signed, site.SiteBindings[2].certInfo.Thumbprint);
             Assert.Null(new IISConfigHelper().ReadWebSiteInfo("PROXY Pro Gateway Web Site", new CertificateHelper()));
+            Assert.Null(new IISConfigHelper().ReadAppPoolIdentity("NoSuchPool"));
         }
 
         [Fact]
@@ -76,7 +77,6 @@ namespace SelectCertificate.Tests
         {
             System.IO.File.WriteAllText(IisConfig, System.IO.File.ReadAllText(IisConfig).Replace("identityType=\"ApplicationPoolIdentity\"", processModel));
             Assert.Equal(account, new IISConfigHelper().ReadAppPoolIdentity("ProxyWebConsole"));
-            Assert.Null(new IISConfigHelper().ReadAppPoolIdentity("NoSuchPool"));
         }
 
         [Fact]
