@@ -360,7 +360,7 @@ namespace ProxyServerConfigUtil
                 {
                     WebSiteBindingModel siteBinding = new WebSiteBindingModel();
                     siteBinding.BindingInformation = _binding.BindingInformation;
-                    siteBinding.Port = _binding.EndPoint.Port;
+                    siteBinding.Port = _binding.EndPoint != null ? _binding.EndPoint.Port : 0;
                     siteBinding.Host = _binding.Host;
                     siteBinding.Protocol = _binding.Protocol;
                     if (_binding.Protocol.Equals("https"))
@@ -394,6 +394,10 @@ namespace ProxyServerConfigUtil
                 element = serverManager.ApplicationPools[poolName];
             }
             catch (Exception)
+            {
+                return null;
+            }
+            if (element == null)
             {
                 return null;
             }

@@ -26,6 +26,7 @@ namespace ProxyServerConfigUtil
 
     /// <summary>
     /// The certificate values are filled only for an https binding that carries a certificate.
+    /// Port is 0 for a binding without an IP end point, such as net.tcp or net.pipe.
     /// </summary>
     public class WebSiteBindingModel
     {

@@ -66,9 +66,7 @@ namespace Microsoft.Web.Administration
             get
             {
                 XElement pool = _element.Elements("add").FirstOrDefault(e => (string)e.Attribute("name") == name);
-                if (pool == null)
-                    throw new KeyNotFoundException(string.Format("Application pool '{0}' not found", name));
-                return new ApplicationPool(pool);
+                return pool == null ? null : new ApplicationPool(pool);
             }
         }
     }
@@ -216,7 +214,8 @@ namespace Microsoft.Web.Administration
     }
 
     /// <summary>
-    /// bindingInformation is "address:port:host", the address "*" standing for any.
+    /// bindingInformation is "address:port:host", the address "*" standing for any. Other protocols'
+    /// information, such as net.tcp's "808:*", gives no EndPoint or Host (null).
     /// </summary>
     public class Binding
     {
@@ -242,13 +241,15 @@ namespace Microsoft.Web.Administration
             get
             {
                 string[] parts = BindingInformation.Split(':');
+                if (parts.Length != 3)
+                    return null;
                 return new IPEndPoint(parts[0] == "*" ? IPAddress.Any : IPAddress.Parse(parts[0]), int.Parse(parts[1]));
             }
         }
 
         public string Host
         {
-            get { return BindingInformation.Split(':')[2]; }
+            get { string[] parts = BindingInformation.Split(':'); return parts.Length == 3 ? parts[2] : null; }
         }
 
         public byte[] CertificateHash

@@ -44,14 +44,15 @@ namespace SelectCertificate.Tests
         public void ReadWebSiteInfoShowsBindingsAndTheirCertificates()
         {
             new IISConfigHelper().AlterWebSiteBinding(Site, "8443", Signed.ToLower());
+            System.IO.File.WriteAllText(IisConfig, System.IO.File.ReadAllText(IisConfig).Replace("<bindings>", "<bindings><binding protocol=\"net.tcp\" bindingInformation=\"808:*\" />"));
             WebSiteModel site = new IISConfigHelper().ReadWebSiteInfo(Site, new CertificateHelper());
             Assert.Equal(2, site.SiteId);
             Assert.Equal("ProxyWebConsole", site.SiteApplicationRoot.ApplicationPoolName);
             Assert.Equal("/var/www/proxy", site.SiteApplicationRoot.PhysicalPath);
             Assert.Null(site.SiteApplicationPIM);
-            Assert.Equal(new[] { "http 80 ", "https 443 ", "https 8443 " + Signed.ToLower() },
+            Assert.Equal(new[] { "net.tcp 0 ", "http 80 ", "https 443 ", "https 8443 " + Signed.ToLower() },
                 site.SiteBindings.Select(b => b.Protocol + " " + b.Port + " " + b.CertificateThumbPrint));
-            Assert.Equal(Signed, site.SiteBindings[2].certInfo.Thumbprint);
+            Assert.Equal(Signed, site.SiteBindings[3].certInfo.Thumbprint);
             Assert.Null(new IISConfigHelper().ReadWebSiteInfo("PROXY Pro Gateway Web Site", new CertificateHelper()));
             Assert.Null(new IISConfigHelper().ReadAppPoolIdentity("NoSuchPool"));
         }
