@@ -6,12 +6,10 @@ using System.Collections.Generic;
 using PrxCertificateLib;
 using ProxyHelperManaged;
 using Microsoft.Web.Administration;
-using System.Security.Principal;
 using ProxyDbHelper;
 using System.Text;
 using System.Linq;
 using System;
-using System.Security.Cryptography.X509Certificates;
 using Proxy.Log;
 
 
@@ -192,8 +190,7 @@ namespace ProxyServerConfigUtil
             }
 
             CertificateUtils certUtility = new CertificateUtils();
-            CertificateInfo result;
-            result = certUtility.GetCertificateInfo(dbCertificateThumbprint, fqdn);
+            CertificateInfo result = certUtility.GetCertificateInfo(dbCertificateThumbprint, fqdn);
             if (result == null)
             {
                 result = new CertificateInfo
@@ -354,9 +351,8 @@ namespace ProxyServerConfigUtil
 
 
 
-                var bindings = site.Bindings;
                 List<WebSiteBindingModel> siteBindings = new List<WebSiteBindingModel>();
-                foreach (var _binding in bindings)
+                foreach (var _binding in site.Bindings)
                 {
                     WebSiteBindingModel siteBinding = new WebSiteBindingModel();
                     siteBinding.BindingInformation = _binding.BindingInformation;

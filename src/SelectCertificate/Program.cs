@@ -4,7 +4,6 @@ using ProxyServerConfigUtil;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.AccessControl;
 using System.ServiceProcess;
 using System.Threading;
 
@@ -57,8 +56,7 @@ namespace SelectCertificate
             Microsoft.Win32.RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + serviceName);
             if (rk != null)
             {
-                var service_start_name = rk.GetValue("ObjectName");
-                result = service_start_name?.ToString();
+                result = rk.GetValue("ObjectName")?.ToString();
             }
             return result;
         }
